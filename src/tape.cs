@@ -31,7 +31,7 @@ class tape
 	void write_pause(double seconds)
 	{
 		// Seconds are turned into cycles at 985248 per second, so 0.3 s gives 295574 cycles.
-		uint length = (uint)((seconds * 985248.0));
+		uint length = (uint)(seconds * 985248.0);
 		// A zero byte followed by a 24-bit little-endian length marks a pause, so lengths must
 		// stay below 2^24.
 		tap_data.Add(0);
@@ -123,7 +123,6 @@ class tape
 
 				tap_data.Add(0x2f);
 				tap_data.Add(0x43);
-				pulse_changer ^= 0;
 			} else if ((in_byte & 0x01) == 1) {
 				tap_data.Add(0x43);
 				tap_data.Add(0x2f);
@@ -183,8 +182,6 @@ class tape
 		uint size = (uint)binary_data.Length;
 		// The first two bytes hold the load address; they are not written to tape, so data starts
 		// at index 2.
-		uint load_address = binary_data[0];
-		load_address |= (uint)(binary_data[1] << 8);
 		byte short_pulse = 15;
 		byte long_pulse = 25;
 		// 64 pilot bytes of value 64 then a sync byte of 90 come before the data, most significant
@@ -193,7 +190,7 @@ class tape
 			write_turbobyte_msb(64, short_pulse, long_pulse);
 		}
 
-		write_turbobyte_msb((byte)90, short_pulse, long_pulse);
+		write_turbobyte_msb(90, short_pulse, long_pulse);
 
 		for (uint i = 2; i < size; i++) {
 			write_turbobyte_msb(binary_data[i], short_pulse, long_pulse);
@@ -233,7 +230,6 @@ class tape
 		};
 
 		byte[] image;
-		uint idx = offset;
 		uint load_address = 0;
 		uint end_address = 0;
 		uint xor = 0;
@@ -243,7 +239,7 @@ class tape
 		xor = calc_xor(image, (uint)(image.Length - 2), 2, 0);
 		load_address = (ushort)((image[1] << 8) | (image[0]));
 		// End address is one past the last byte: a 0x1000 byte body loaded at 0x0900 gives 0x1900.
-		end_address = (ushort)((ushort)(load_address) + (image.Length - 2));
+		end_address = (ushort)(load_address + (image.Length - 2));
 
 		//write in start address to backward loader 
 		loader[126] = (byte)(start_address & 0xff);
@@ -269,8 +265,8 @@ class tape
 		//crc sum
 		loader[102] = (byte)(xor);
 
-		loader[29] = (byte)(0xa0);
-		loader[34] = (byte)0x00;
+		loader[29] = 0xa0;
+		loader[34] = 0x00;
 
 		// check that we won't do load beyond the required memory map
 		if (load_address < 0x0800 || end_address < load_address || end_address >
@@ -293,12 +289,12 @@ class tape
 		write_cbm_pilots(78);
 
 		write_pause(0.3);
-		write_slushload_block(image, (int)idx);
+		write_slushload_block(image, (int)offset);
 
 		// The first 20 bytes were reserved as zeros and are now overwritten with the header.
 		raw_image = tap_data.ToArray();
 
-		Buffer.BlockCopy(new byte[]{(byte)0x43,0x36,0x34,0x2d,0x54,0x41,0x50,0x45,0x2d,0x52,0x41,0x57,0x01,0x00,0x00,0x00}, 0, raw_image, 0, 16);
+		Buffer.BlockCopy(new byte[]{0x43,0x36,0x34,0x2d,0x54,0x41,0x50,0x45,0x2d,0x52,0x41,0x57,0x01,0x00,0x00,0x00}, 0, raw_image, 0, 16);
 		// Bytes 16 to 19 hold the little-endian length of the data after the 20-byte header.
 		Buffer.BlockCopy(BitConverter.GetBytes((uint)(raw_image.Length - 20)), 0, raw_image, 16, 4);
 
