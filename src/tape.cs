@@ -173,8 +173,7 @@ class tape
 			write_cbm_byte(binary_data[i]);
 		}
 		write_cbm_byte(calc_xor(binary_data, blocksize, 0, 0));
-		write_pulse(0x57);
-		write_pulse(0x2f);
+		write_cbm_end_data();
 	}
 
 	void write_slushload_block(byte[] binary_data, int offset)
@@ -257,7 +256,7 @@ class tape
 		loader[57] = (byte)(load_address & 0xff);
 		loader[58] = (byte)((load_address >> 8) & 0xff);
 		//basic end address
-		loader[0x57] = (byte)(end_address & 0xff);
+		loader[87] = (byte)(end_address & 0xff);
 
 
 		//top of memory
